@@ -32,6 +32,7 @@ namespace TG_MPower
                 {
                     Registry.CurrentUser.CreateSubKey(keyName);
                     RegSet(1, 1);
+                    Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run").SetValue(MutexName, "\"" + System.Reflection.Assembly.GetExecutingAssembly().Location + "\" /a");//로그온 때 /a로 실행
                 }
 
                 if (cmdArgs.Length > 1)
