@@ -86,22 +86,22 @@ namespace DevMoong.Monitor
         [DllImport("user32.dll")]
         private static extern bool EnumDisplayMonitors(IntPtr hdc, IntPtr lprcClip, MonitorEnumProc lpfnEnum, IntPtr dwData);
 
-        [DllImport("dxva2.dll", SetLastError = true)]
+        [DllImport("dxva2.dll")]
         private static extern bool GetNumberOfPhysicalMonitorsFromHMONITOR(IntPtr hMonitor, out uint pdwNumberOfPhysicalMonitors);
 
-        [DllImport("dxva2.dll", SetLastError = true)]
+        [DllImport("dxva2.dll")]
         private static extern bool GetPhysicalMonitorsFromHMONITOR(IntPtr hMonitor, uint dwPhysicalMonitorArraySize, [Out] PHYSICAL_MONITOR[] pPhysicalMonitorArray);
 
-        [DllImport("dxva2.dll", SetLastError = true)]
+        [DllImport("dxva2.dll")]
         private static extern bool DestroyPhysicalMonitor(IntPtr hMonitor);
 
-        [DllImport("dxva2.dll", SetLastError = true)]
+        [DllImport("dxva2.dll")]
         private static extern bool GetCapabilitiesStringLength(IntPtr hMonitor, out uint pdwCapabilitiesStringLengthInCharacters);
 
-        [DllImport("dxva2.dll", SetLastError = true, CharSet = CharSet.Ansi)]
+        [DllImport("dxva2.dll", CharSet = CharSet.Ansi)]
         private static extern bool CapabilitiesRequestAndCapabilitiesReply(IntPtr hMonitor, StringBuilder pszASCIICapabilitiesString, uint dwCapabilitiesStringLengthInCharacters);
 
-        [DllImport("dxva2.dll", SetLastError = true)]
+        [DllImport("dxva2.dll")]
         private static extern bool SetVCPFeature(IntPtr hMonitor, byte bVCPCode, uint dwNewValue);
     }
 }

@@ -65,7 +65,7 @@ namespace Microsoft.WindowsAPICodePack.ApplicationServices
             public uint Data;
         }
 
-        [DllImport("user32.dll", SetLastError = true)]
+        [DllImport("user32.dll")]
         private static extern IntPtr RegisterPowerSettingNotification(IntPtr hRecipient, ref Guid PowerSettingGuid, int Flags);
     }
 }
