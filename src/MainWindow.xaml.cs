@@ -319,7 +319,7 @@ namespace TG_MPower
 
                     if (Monitor1DDCCI)
                     {
-                        if (Monitor1ModelName[0] == 'T' && Monitor1ModelName[1] == 'G')
+                        if (Monitor1ModelName.StartsWith("TG", StringComparison.Ordinal))
                         {
                             Monitor1 = true;
                         }
@@ -327,7 +327,7 @@ namespace TG_MPower
 
                     if (Monitor2DDCCI)
                     {
-                        if (Monitor2ModelName[0] == 'T' && Monitor2ModelName[1] == 'G')
+                        if (Monitor2ModelName.StartsWith("TG", StringComparison.Ordinal))
                         {
                             Monitor2 = true;
                         }
@@ -346,7 +346,7 @@ namespace TG_MPower
 
                     if (Monitor1DDCCI)
                     {
-                        if (Monitor1ModelName[0] == 'T' && Monitor1ModelName[1] == 'G')
+                        if (Monitor1ModelName.StartsWith("TG", StringComparison.Ordinal))
                         {
                             Monitor1 = true;
                         }
