@@ -395,11 +395,11 @@ namespace TG_MPower
 
             if (_auto != -1)
             {
-                if (_auto == (int)1)
+                if (_auto == 1)
                 {
                     regKey.SetValue("Auto", true);
                 }
-                else if (_auto == (int)0)
+                else if (_auto == 0)
                 {
                     regKey.SetValue("Auto", false);
                 }
@@ -408,11 +408,11 @@ namespace TG_MPower
 
             if (_run != -1)
             {
-                if (_run == (int)1)
+                if (_run == 1)
                 {
                     regKey.SetValue("Run", true);
                 }
-                else if (_run == (int)0)
+                else if (_run == 0)
                 {
                     regKey.SetValue("Run", false);
                 }
@@ -431,11 +431,11 @@ namespace TG_MPower
                 return false;
             }
             
-            if (_toggle == (int)0)
+            if (_toggle == 0)
             {
                 reg = Convert.ToBoolean(regKey.GetValue("Auto"));
             }
-            else if (_toggle == (int)1)
+            else if (_toggle == 1)
             {
                 reg = Convert.ToBoolean(regKey.GetValue("Run"));
             }
