@@ -43,62 +43,60 @@ namespace TG_MPower
         public MainWindow()
         {
             InitializeComponent();
+            Monitor1 = false;
+            Monitor2 = false;
+
+            FunctionEnabled = true;
+
+            Title = progName;
+            this.ShowInTaskbar = false; // 실행하면 표시줄에 표시가 안됨!
+
+            SetContextMenu();
+
+            Loaded += new RoutedEventHandler(MainWindow_Loaded);
+            Closing += new CancelEventHandler(MainWindow_Closing);
+
+            ms = new MonitorWork();
+
+            bw = new BackgroundWorker();
+            bw.DoWork += new DoWorkEventHandler(bw_DoWork);
+            bw.RunWorkerCompleted += new RunWorkerCompletedEventHandler(bw_RunWorkerCompleted);
+
+            Microsoft.Win32.SystemEvents.DisplaySettingsChanging += new EventHandler(SystemEvents_DisplaySettingsChanging);
+            Microsoft.Win32.SystemEvents.PowerModeChanged += new PowerModeChangedEventHandler(SystemEvents_PowerModeChanged);
+            Microsoft.Win32.SystemEvents.SessionEnding += new SessionEndingEventHandler(SystemEvents_SessionEnding);
+            PowerManager.IsMonitorOnChanged += new EventHandler(PowerManager_IsMonitorOnChanged);
+
+            Text_Version.Text = "버전 : " + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
+
+
+            if (CheckReg(0))
             {
-                Monitor1 = false;
-                Monitor2 = false;
-
-                FunctionEnabled = true;
-
-                Title = progName;
-                this.ShowInTaskbar = false; // 실행하면 표시줄에 표시가 안됨!
-
-                SetContextMenu();
-
-                Loaded += new RoutedEventHandler(MainWindow_Loaded);
-                Closing += new CancelEventHandler(MainWindow_Closing);
-
-                ms = new MonitorWork();
-
-                bw = new BackgroundWorker();
-                bw.DoWork += new DoWorkEventHandler(bw_DoWork);
-                bw.RunWorkerCompleted += new RunWorkerCompletedEventHandler(bw_RunWorkerCompleted);
-
-                Microsoft.Win32.SystemEvents.DisplaySettingsChanging += new EventHandler(SystemEvents_DisplaySettingsChanging);
-                Microsoft.Win32.SystemEvents.PowerModeChanged += new PowerModeChangedEventHandler(SystemEvents_PowerModeChanged);
-                Microsoft.Win32.SystemEvents.SessionEnding += new SessionEndingEventHandler(SystemEvents_SessionEnding);
-                PowerManager.IsMonitorOnChanged += new EventHandler(PowerManager_IsMonitorOnChanged);
-
-                Text_Version.Text = "버전 : " + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-
-
-                if (CheckReg(0))
-                {
-                    toolStripMenuItem6.Checked = true;
-                    toolStripMenuItem7.Checked = false;
-                }
-                else
-                {
-                    toolStripMenuItem7.Checked = true;
-                    toolStripMenuItem6.Checked = false;
-                }
-
-                if (CheckReg(1))
-                {
-                    toolStripMenuItem4.Enabled = false;
-                    toolStripMenuItem3.Enabled = true;
-                    FunctionEnabled = true;
-                }
-                else
-                {
-                    toolStripMenuItem4.Enabled = true;
-                    toolStripMenuItem3.Enabled = false;
-                    FunctionEnabled = false;
-                }
-
-                Btn_Hide.Click += new RoutedEventHandler(Btn_Hide_Click);
-                Btn_Help.Click += new RoutedEventHandler(Btn_Help_Click);
-                Btn_Test.Click += new RoutedEventHandler(Btn_Test_Click);
+                toolStripMenuItem6.Checked = true;
+                toolStripMenuItem7.Checked = false;
             }
+            else
+            {
+                toolStripMenuItem7.Checked = true;
+                toolStripMenuItem6.Checked = false;
+            }
+
+            if (CheckReg(1))
+            {
+                toolStripMenuItem4.Enabled = false;
+                toolStripMenuItem3.Enabled = true;
+                FunctionEnabled = true;
+            }
+            else
+            {
+                toolStripMenuItem4.Enabled = true;
+                toolStripMenuItem3.Enabled = false;
+                FunctionEnabled = false;
+            }
+
+            Btn_Hide.Click += new RoutedEventHandler(Btn_Hide_Click);
+            Btn_Help.Click += new RoutedEventHandler(Btn_Help_Click);
+            Btn_Test.Click += new RoutedEventHandler(Btn_Test_Click);
         }
 
         private void Btn_Test_Click(object sender, RoutedEventArgs e)
